@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Autodesk.Revit.RS.Common.ClientServer.DataContract;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
 using Autodesk.Revit.RS.Common.ClientServer.Helper.VersionManager;
 

@@ -3,8 +3,6 @@ using System.Linq;
 using System.IO;
 using System.Xml;
 
-using Autodesk.Revit.RS.Common.ClientServer.DataContract;
-using Autodesk.Revit.RS.Common.ClientServer.DataContract.Elements;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
 using Autodesk.Revit.RS.Common.ClientServer.Helper.VersionManager;
 using Autodesk.Revit.RS.Common.ClientServer.Helper.Utils;

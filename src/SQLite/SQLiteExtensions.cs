@@ -82,7 +82,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.SQLite
                   if (sqliteEx is SQLiteException)
                   {
                      SQLiteException sqliteE = sqliteEx as SQLiteException;
-                     if (sqliteE.ErrorCode == SQLiteErrorCode.Busy)
+                     if (sqliteE.ResultCode == SQLiteErrorCode.Busy)
                      {
                         // numRetries is compared before it is incremented. The call therefore runs
                         // up to 53 times, with about 200 ms between attempts, before the busy

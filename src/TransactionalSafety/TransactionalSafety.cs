@@ -192,7 +192,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
             if (Directory.Exists(strUserModelDataPath))
             {
                 // always clear this directory to ensure that the directory is empty
-                ClientServer.Helper.Utils.SharedUtils.dumpFolder(strUserModelDataPath, recursive: true);
+                ClientServer.Helper.Utils.SharedUtils.dumpFolder(strUserModelDataPath, bRecreate: true);
             }
             else
             {
@@ -297,7 +297,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
             if (Directory.Exists(strUserModelDataPath))
             {
                 // always clear this directory after each operation to ensure that the directory is empty
-                ClientServer.Helper.Utils.SharedUtils.dumpFolder(strUserModelDataPath, recursive: false);
+                ClientServer.Helper.Utils.SharedUtils.dumpFolder(strUserModelDataPath, bRecreate: false);
             }
         }
 
