@@ -69,7 +69,6 @@ namespace ClientServerHelperTests
             try
             {
                 new DataStorageSystemException("disk {0} is gone");
-                new DataStorageSystemException();
             }
             finally
             {

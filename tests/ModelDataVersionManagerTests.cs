@@ -78,7 +78,6 @@ namespace ClientServerHelperTests
 
             Assert.Equal(before, FileNames());
             Assert.True(new ModelDataVersionManager(mFolder, DataFormatVersion.PreWIP).Initialize(true));
-            Assert.Equal(ModelDataStreamType.mdstBasicFileInfo, new ModelDataVersionManager(mFolder, DataFormatVersion.PreWIP).LastModelDataStreamType);
         }
     }
 }

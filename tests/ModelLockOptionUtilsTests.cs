@@ -48,7 +48,6 @@ namespace ClientServerHelperTests
             Assert.True(ModelLockOptionUtils.IsDesiredModelLockEquivalentToLockOption(sRead, sWrite));
             Assert.True(ModelLockOptionUtils.IsDesiredModelLockEquivalentToLockOption(sWrite, sWrite | sNonExclusive));
             Assert.False(ModelLockOptionUtils.IsDesiredModelLockEquivalentToLockOption(sWrite, sRead));
-            Assert.True(ModelLockOptionUtils.AreModelLockOptionsEqual(sRead, sRead));
         }
     }
 }

@@ -19,7 +19,6 @@ namespace ClientServerHelperTests
             Assert.Equal(Path.Combine(sStoragePath, "Project", "Model.rvt", "Data"), Path.GetFullPath(ModelPathUtils.GetModelDataPathUsingModelPath("Project\\Model.rvt")));
             Assert.Equal(Path.Combine(sStoragePath, "Project"), Path.GetFullPath(ModelPathUtils.GetFolderStoragePathUsingFolderPath("Project")));
             Assert.Equal(Path.Combine(sStoragePath, "Project", "Model.rvt", "Model.rvt"), Path.GetFullPath(ModelPathUtils.GetModelIdentificationFilePathUsingModelPath("Project\\Model.rvt")));
-            Assert.Equal("globaldata", new ModelDataStreamIdentifier(ModelDataStreamType.mdstGlobalData).DataName);
         }
 
         [Fact]

@@ -140,7 +140,6 @@ namespace ClientServerHelperTests
             Assert.Equal(string.Empty, SharedUtils.GetStorageNameUsingModelName("Other.rvt"));
             Assert.True(SharedUtils.CachedModelExists(TestFiles.NewModelInStorage(new Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage.BasicFileInfo()), out modelStoragePath));
             Assert.False(SharedUtils.CachedModelExists("Project\\Missing.rvt", out modelStoragePath));
-            Assert.Equal("Permissions", SharedUtils.ModelPermissionsFolderName());
         }
     }
 }

@@ -24,7 +24,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.DataContract.Model
 
         public static implicit operator string(UserName userName)
         {
-            return ReferenceEquals(userName, null) ? null : userName.mName;
+            return userName.mName;
         }
     }
 }
