@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
@@ -75,6 +76,15 @@ namespace ClientServerHelperTests
 
             Assert.False(SharedUtils.GenerateRvtFileFromModelDataFolder(DataPath, DataFormatVersion.dfvDifferentialSynchronization,
                 unwritablePath, false, null, string.Empty));
+        }
+
+        [Fact]
+        public void AModelFileWithoutBasicFileInfoHasNone()
+        {
+            Assert.True(RvtFile.GenerateRvtFileFromModelFolder(new Dictionary<string, string>(), new Dictionary<int, string>(),
+                DataFormatVersion.dfvDifferentialSynchronization, mModelFilePath));
+
+            Assert.Null(new ModelBasicFileInfoStream(DataFormatVersion.dfvDifferentialSynchronization).ReadFromRVTFile(mModelFilePath));
         }
 
         [Fact]
