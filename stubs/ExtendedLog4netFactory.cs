@@ -12,23 +12,23 @@ namespace Castle.Services.Logging.Log4netIntegration
 {
    /// <summary>
    /// Makes loggers configured by one log4net configuration file. A relative file name resolves
-   /// against the program's base folder. Each factory configures a repository of its own, so a
-   /// second configuration file replaces the first for the loggers made after it.
+   /// against the program's base folder. All factories configure one repository: a new
+   /// configuration file replaces the one before, and the earlier appenders are closed.
    /// </summary>
    public class ExtendedLog4netFactory
    {
-      private ILoggerRepository mRepository;
+      private static readonly ILoggerRepository sRepository = LogManager.CreateRepository(typeof(ExtendedLog4netFactory).FullName);
 
       public ExtendedLog4netFactory(string configFile)
       {
          string configFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, configFile);
-         mRepository = LogManager.CreateRepository(Guid.NewGuid().ToString());
-         XmlConfigurator.Configure(mRepository, new FileInfo(configFilePath));
+         sRepository.ResetConfiguration();
+         XmlConfigurator.Configure(sRepository, new FileInfo(configFilePath));
       }
 
       public IExtendedLogger Create(string name)
       {
-         return new ExtendedLog4netLogger(LogManager.GetLogger(mRepository.Name, name));
+         return new ExtendedLog4netLogger(LogManager.GetLogger(sRepository.Name, name));
       }
    }
 }

@@ -14,12 +14,11 @@ namespace ClientServerHelperTests
         {
             string folder = TestFiles.NewFolder();
             string logFilePath = Path.Combine(folder, "timer.log");
-            string configFilePath = Path.Combine(folder, "log4net.config");
-            File.WriteAllText(configFilePath,
-                "<log4net><appender name=\"f\" type=\"log4net.Appender.FileAppender\"><file value=\"" + logFilePath + "\" />" +
-                "<layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%message%newline\" /></layout></appender>" +
-                "<logger name=\"BlockTimer\"><level value=\"" + level + "\" /><appender-ref ref=\"f\" /></logger></log4net>");
+            string configFilePath = WriteConfig(folder, "timer", level);
 
+            // Going back to a config file used before reopens its log.
+            BlockTimer.SetConfigFileName(configFilePath);
+            BlockTimer.SetConfigFileName(WriteConfig(folder, "other", level));
             BlockTimer.SetConfigFileName(configFilePath);
             using (new BlockTimer("x"))
             {
@@ -33,6 +32,16 @@ namespace ClientServerHelperTests
             Assert.Equal(expectLines, log.Contains("BlockStart: x"));
             Assert.Equal(expectLines, log.Contains("BlockEnd: x"));
             Assert.Equal(expectLines, log.Contains("BlockEnd: " + method));
+        }
+
+        private static string WriteConfig(string folder, string name, string level)
+        {
+            string configFilePath = Path.Combine(folder, name + ".config");
+            File.WriteAllText(configFilePath,
+                "<log4net><appender name=\"f\" type=\"log4net.Appender.FileAppender\"><file value=\"" + Path.Combine(folder, name + ".log") + "\" />" +
+                "<layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%message%newline\" /></layout></appender>" +
+                "<logger name=\"BlockTimer\"><level value=\"" + level + "\" /><appender-ref ref=\"f\" /></logger></log4net>");
+            return configFilePath;
         }
 
         private static string ReadShared(string path)

@@ -13,7 +13,8 @@ namespace ClientServerHelperTests
     public class ModelFileTests
     {
         private readonly string mModelFilePath = Path.Combine(TestFiles.NewFolder(), "Local.rvt");
-        private readonly string mModelPath = TestFiles.NewModelInStorage(new BasicFileInfo { Username = "jdoe", BuildVersion = "20260101", LocaleWhenSaved = "ENU" });
+        private readonly string mModelPath = TestFiles.NewModelInStorage(
+            new BasicFileInfo { Version = BasicFileInfoStreamVersion.BFISV_RevitLT, Username = "jdoe", BuildVersion = "20260101" });
 
         private string DataPath
         {
@@ -43,7 +44,6 @@ namespace ClientServerHelperTests
             Assert.Equal(@"\\server\Project\Model.rvt", info.CentralPath);
             Assert.Equal("jdoe", info.Username);
             Assert.Equal("20260101", info.BuildVersion);
-            Assert.Equal("ENU", info.LocaleWhenSaved);
             Assert.Equal(BasicFileInfoStreamVersion.BFISV_LocaleWhenSaved, info.Version);
             Assert.Equal("global", ReadStream(mModelFilePath, "globaldata"));
             Assert.Equal("elements", ReadStream(mModelFilePath, "0"));

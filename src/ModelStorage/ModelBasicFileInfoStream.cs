@@ -33,7 +33,8 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage
 
         /// <summary>
         /// Returns the basic file information of the model file, or null when the file has no such
-        /// stream. Its Version is the highest stream version whose line the stream holds.
+        /// stream. Its Version stays BasicFileInfo's default, the newest, so writing it back prints
+        /// every line, the ones that the stream lacked included.
         /// </summary>
         public BasicFileInfo ReadFromRVTFile(string strRvtFilePath)
         {
@@ -74,14 +75,9 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage
             }
         }
 
-        /// <summary>
-        /// ToString prints the optional lines in ascending stream version, so the last one read
-        /// gives the Version.
-        /// </summary>
         private static BasicFileInfo ReadBasicFileInfo(TextReader reader)
         {
             BasicFileInfo info = new BasicFileInfo();
-            info.Version = BasicFileInfoStreamVersion.BFISV_LastPathSave;
 
             string line;
             while ((line = reader.ReadLine()) != null)
@@ -117,19 +113,15 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage
                         break;
                     case "Open Workset Default":
                         info.OpenWorksetDefault = int.Parse(value);
-                        info.Version = BasicFileInfoStreamVersion.BFISV_OpenWorksetDefault;
                         break;
                     case "Revit LT File":
                         info.IsLT = bool.Parse(value);
-                        info.Version = BasicFileInfoStreamVersion.BFISV_RevitLT;
                         break;
                     case "Central Model Identity":
                         info.CentralIdentity = new ModelIdentity(new GUIDValue(new Guid(value)));
-                        info.Version = BasicFileInfoStreamVersion.BFISV_SaveCentralModelId;
                         break;
                     case "Locale When Saved":
                         info.LocaleWhenSaved = value;
-                        info.Version = BasicFileInfoStreamVersion.BFISV_LocaleWhenSaved;
                         break;
                 }
             }
