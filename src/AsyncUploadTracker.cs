@@ -163,6 +163,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper
                {
                   LogUtils.LogMessage("Unable to remove file info for: " + fileName);
                   LogUtils.LogMessage(ex);
+                  CloseStreams();
                   System.Threading.Thread.Sleep(1000);
                }
             }

@@ -51,9 +51,8 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper {
                         String maxFileSizeInKBStr = this.Attributes[sFileSizeQuotaAttribute];
                         if (maxFileSizeInKBStr != null) {
                             // Configured in KB, stored in bytes: 1024 becomes 1048576. Values
-                            // above about 2 million KB overflow int; a negative result selects the
-                            // default.
-                            mMaxFileSize = int.Parse(maxFileSizeInKBStr) * 1024;
+                            // above about 2 million KB overflow int and select the default.
+                            mMaxFileSize = checked(int.Parse(maxFileSizeInKBStr) * 1024);
                         }
                     } catch (Exception) {
                     }
@@ -228,9 +227,8 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper {
                     if ((mExistingGreatestFileNum < num)) {
                         mExistingGreatestFileNum = num;
                     }
-                    // SortedDictionary.Add throws on a duplicate number; numbers like "5" and "05"
-                    // would both parse to 5.
-                    numberedFilePathTable.Add(num, fileInfo.FullName);
+                    // Numbers like "5" and "05" both parse to 5; the file found last is kept.
+                    numberedFilePathTable[num] = fileInfo.FullName;
                 }
             }
 

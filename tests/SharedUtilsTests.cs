@@ -39,7 +39,7 @@ namespace ClientServerHelperTests
 
             Assert.Equal("b", File.ReadAllText(Path.Combine(destination, "sub", "b.txt")));
             Assert.ThrowsAny<IOException>(() => SharedUtils.copyFolder(Path.Combine(mFolder, "source"), destination, false));
-            Assert.False(Directory.Exists(destination));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(destination, "a.txt")));
         }
 
         [Fact]

@@ -67,8 +67,10 @@ namespace ClientServerHelperTests
 
             TransactionalSafety.CreateDataFolder(Save("alice", true), mModelPath);
             Assert.True(File.Exists(tokenPath));
-            Assert.True(TransactionalSafety.IsCommitForCreateNewCentralSecondPass(mModelPath, new UserName("alice")));
             File.WriteAllText(StagedFile("first.dat"), "first pass");
+            string[] committedFiles;
+            TransactionalSafety.CommitData(mModelPath, new UserName("alice"), new VersionNumber(2), true, "first pass", out committedFiles);
+            Assert.True(TransactionalSafety.IsCommitForCreateNewCentralSecondPass(mModelPath, new UserName("alice")));
 
             TransactionalSafety.CreateDataFolder(Save("alice", false), mModelPath);
 

@@ -247,6 +247,13 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
                 return;
             }
 
+            // The first pass of a create-new-central save keeps its files and its marker staged,
+            // so that the second pass is recognised and commits them.
+            if (firstPassForCreateNewCentral)
+            {
+                return;
+            }
+
             string strModelDataPath = Autodesk.Revit.RS.Common.ClientServer.Helper.Utils.ModelPathUtils.GetModelDataPathUsingModelPath(strModelPath);
             string strUserModelDataPath = TransactionalSafety.UserDataFolderStoragePath(strModelPath, userName);
 

@@ -304,7 +304,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
       public static ModelIdentity GetModelIdentityFromRelativeStreamPathWithModelIdentity(String strRelativeStreamPathWithModelIdentiy)
       {
          if (String.IsNullOrEmpty(strRelativeStreamPathWithModelIdentiy) ||
-             strRelativeStreamPathWithModelIdentiy.IndexOf("\\") < 0)
+             strRelativeStreamPathWithModelIdentiy.IndexOfAny(new char[] { '\\', '/' }) < 0)
          {
             return ModelIdentity.InvalidModelIdentity;
          }
@@ -360,9 +360,10 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
          if (String.IsNullOrEmpty(strRelativeStreamPathWithModelIdentiy))
              return String.Empty;
 
-         // An invalid identity still formats as a GUID string, so the empty check below never
-         // rejects it. The identity path is then resolved under the default storage.
-         string modelidentity = GetModelIdentityFromRelativeStreamPathWithModelIdentity(strRelativeStreamPathWithModelIdentiy).IdentityGUID.GUID.ToString();
+         // An invalid identity gives an empty string, which the check below rejects. The identity
+         // path is resolved under the default storage.
+         ModelIdentity identity = GetModelIdentityFromRelativeStreamPathWithModelIdentity(strRelativeStreamPathWithModelIdentiy);
+         string modelidentity = identity.isValid() ? identity.IdentityGUID.GUID.ToString() : String.Empty;
 
          String storagePath = Path.GetFileName(strRelativeStreamPathWithModelIdentiy);
 

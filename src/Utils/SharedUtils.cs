@@ -345,6 +345,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
       /// <param name="bToReplace">whether replace existing files in strDestFolderPath</param>
       public static void copyFolder(string strSrcFolderPath, string strDestFolderPath, bool bToReplace)
       {
+         bool bDestCreated = !Directory.Exists(strDestFolderPath);
          try
          {
             if (bToReplace && Directory.Exists(strDestFolderPath))
@@ -368,15 +369,19 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
             foreach (var file in srcFolder.GetFiles())
             {
                // When bToReplace is false, a file that already exists in the destination makes
-               // File.Copy throw, and the catch below then deletes the destination.
+               // File.Copy throw.
                File.Copy(file.FullName, Path.Combine(strDestFolderPath, file.Name), bToReplace);
             }
          }
          catch (Exception)
          {
-            // This runs at every recursion level on the way out, so each parent destination folder
-            // is deleted as well.
-            dumpFolder(strDestFolderPath, false);
+            // This runs at every recursion level on the way out. Without bToReplace a destination
+            // folder that was there before keeps its earlier files, so only a folder this call
+            // created is deleted; with bToReplace its earlier files were dumped above.
+            if (bToReplace || bDestCreated)
+            {
+               dumpFolder(strDestFolderPath, false);
+            }
             throw;
          }
       }
