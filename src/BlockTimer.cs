@@ -56,8 +56,8 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper
       /// <summary>
       /// A Constructor, it uses the calling method type and name as message
       /// </summary>
-      /// <param name="methodBse">using System.Reflection.MethodBase.GetCurrentMethod to get it.</param>
-      public BlockTimer(MethodBase methodBse):this( string.Format("{0}.{1}", methodBse.DeclaringType.FullName, methodBse.Name))
+      /// <param name="methodBase">using System.Reflection.MethodBase.GetCurrentMethod to get it.</param>
+      public BlockTimer(MethodBase methodBase):this( string.Format("{0}.{1}", methodBase.DeclaringType.FullName, methodBase.Name))
       {
       }
 

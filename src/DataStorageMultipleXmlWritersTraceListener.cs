@@ -172,7 +172,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper {
 
             String newFilePath = compileNumberedFilePath(newFileNum);
 
-            FileStream newFileStream = mCurrentFileStream;
+            FileStream oldFileStream = mCurrentFileStream;
             mCurrentFileStream = new System.IO.FileStream(newFilePath, System.IO.FileMode.Create);
             mExistingNumberedFilePathQueue.Enqueue(newFilePath);
             mExistingGreatestFileNum = newFileNum;
@@ -183,8 +183,8 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper {
             this.Writer = new System.IO.StreamWriter(mCurrentFileStream, oldWriter.Encoding);
             oldWriter.Close();
 
-            if (newFileStream != null) {
-                newFileStream.Close();
+            if (oldFileStream != null) {
+                oldFileStream.Close();
             }
 
             // We basically allow existing file count to reach mMaxFileCount + 1 (when a new log file is created).

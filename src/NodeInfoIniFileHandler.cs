@@ -34,8 +34,8 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper
       private void locateIniFileAndSecureMutex(String secondaryFolder)
       {
          String commonAppDataFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
-         String suggestedDataIniFileFolderWithSlashAtEnd = String.Format(@"Autodesk\Revit Server {0}\Config", "2013");
-         iniFileFullPath = Path.Combine(commonAppDataFolder, suggestedDataIniFileFolderWithSlashAtEnd, NodeInfoIniFileHandler.iniFileName);
+         String suggestedDataIniFileFolder = String.Format(@"Autodesk\Revit Server {0}\Config", "2013");
+         iniFileFullPath = Path.Combine(commonAppDataFolder, suggestedDataIniFileFolder, NodeInfoIniFileHandler.iniFileName);
 
          // When secondaryFolder is null or empty, the primary path is kept even if the file is
          // missing there. Nodes then logs that it could not find the file.

@@ -62,12 +62,12 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage
                 }
 
                 // The XML is read from the first entry (index 0) of the compressed stream file.
-                using (Stream projectInfomationDataStream = ZipUtils.DecompressEntry(streamFilename, 0))
+                using (Stream projectInformationDataStream = ZipUtils.DecompressEntry(streamFilename, 0))
                 {
-                    XmlDocument projectionInformationData = new XmlDocument();
-                    projectionInformationData.Load(projectInfomationDataStream);
-                    projectInfomationDataStream.Close();
-                    return projectionInformationData;
+                    XmlDocument projectInformationData = new XmlDocument();
+                    projectInformationData.Load(projectInformationDataStream);
+                    projectInformationDataStream.Close();
+                    return projectInformationData;
                 }
             }
             catch (Exception ex)

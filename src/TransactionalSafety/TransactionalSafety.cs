@@ -215,18 +215,18 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
 
         public static void DeleteNewCentralFirstPassToken(SaveRequestMessage message, string strUserModelDataPath)
         {
-            string strFileSizeMarkerFile = Path.Combine(strUserModelDataPath, CreateNewCentralFirstPassTokenName());
-            if (File.Exists(strFileSizeMarkerFile))
+            string strFirstPassTokenFile = Path.Combine(strUserModelDataPath, CreateNewCentralFirstPassTokenName());
+            if (File.Exists(strFirstPassTokenFile))
             {
-                File.Delete(strFileSizeMarkerFile);
+                File.Delete(strFirstPassTokenFile);
             }
         }
 
         public static void CreateNewCentralFirstPassToken(SaveRequestMessage message, string strUserModelDataPath)
         {
             // Hint that the file we are about to move is first pass due to CreateNewCentral.
-            string strFileSizeMarkerFile = Path.Combine(strUserModelDataPath, CreateNewCentralFirstPassTokenName());
-            using (FileStream sw = File.Create(strFileSizeMarkerFile))
+            string strFirstPassTokenFile = Path.Combine(strUserModelDataPath, CreateNewCentralFirstPassTokenName());
+            using (FileStream sw = File.Create(strFirstPassTokenFile))
             {
                 // Nothing to write here...
             }

@@ -119,9 +119,9 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
          String strModelDataFolderString = '\\' + "Data";
 
          // Point to the Data folder
-         int modelIdentificationFilePtr = strModelData.LastIndexOf(strModelDataFolderString);
+         int modelDataFolderPtr = strModelData.LastIndexOf(strModelDataFolderString);
          // Point to the Model folder
-         int modelFolderPtr = modelIdentificationFilePtr - 1;
+         int modelFolderPtr = modelDataFolderPtr - 1;
          // Finds the backslash that starts the model folder's name. Example: in
          // "C:\S\P\M.rvt\Data\x", the "\Data" match puts modelFolderPtr on 't', and the name found
          // is "M.rvt".

@@ -803,21 +803,20 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
 			{
 				MutexSecurity mutexSecurity = new MutexSecurity();
 				SecurityIdentifier localSystemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-				MutexAccessRule localSystemMutexAccessRule = new MutexAccessRule(localSystemSid, MutexRights.FullControl, AccessControlType.Allow);
-				mutexSecurity.AddAccessRule(localSystemMutexAccessRule);
+				MutexAccessRule mutexAccessRule = new MutexAccessRule(localSystemSid, MutexRights.FullControl, AccessControlType.Allow);
+				mutexSecurity.AddAccessRule(mutexAccessRule);
 
 				SecurityIdentifier networkServiceSid = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
-				// The variable is reused for every rule, despite its name.
-				localSystemMutexAccessRule = new MutexAccessRule(networkServiceSid, MutexRights.FullControl, AccessControlType.Allow); //We assume RevitServer app pool uses NetworkServiceSid
-				mutexSecurity.AddAccessRule(localSystemMutexAccessRule);
+				mutexAccessRule = new MutexAccessRule(networkServiceSid, MutexRights.FullControl, AccessControlType.Allow); //We assume RevitServer app pool uses NetworkServiceSid
+				mutexSecurity.AddAccessRule(mutexAccessRule);
 
 				// Adding a rule for an account name that does not resolve throws
 				// IdentityNotMappedException. That is caught so creation still goes ahead with the
 				// rules added so far.
-				localSystemMutexAccessRule = new MutexAccessRule(@"IIS APPPOOL\RevitServerAppPool", MutexRights.FullControl, AccessControlType.Allow); //We assume RevitServer app pool uses ApplicationPoolIdentity
+				mutexAccessRule = new MutexAccessRule(@"IIS APPPOOL\RevitServerAppPool", MutexRights.FullControl, AccessControlType.Allow); //We assume RevitServer app pool uses ApplicationPoolIdentity
 				try
 				{
-					mutexSecurity.AddAccessRule(localSystemMutexAccessRule);
+					mutexSecurity.AddAccessRule(mutexAccessRule);
 				}
 				catch (IdentityNotMappedException)
 				{
@@ -825,10 +824,10 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
 				}
 
 				string currentUser = Environment.UserDomainName + @"\" + Environment.UserName;
-				localSystemMutexAccessRule = new MutexAccessRule(currentUser, MutexRights.FullControl, AccessControlType.Allow);
+				mutexAccessRule = new MutexAccessRule(currentUser, MutexRights.FullControl, AccessControlType.Allow);
 				try
 				{
-					mutexSecurity.AddAccessRule(localSystemMutexAccessRule);
+					mutexSecurity.AddAccessRule(mutexAccessRule);
 				}
 				catch (IdentityNotMappedException)
 				{
@@ -858,10 +857,10 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
 					mutexRet = Mutex.OpenExisting(strMutexName, MutexRights.ReadPermissions | MutexRights.ChangePermissions);
 
 					MutexSecurity mutexSecurity = mutexRet.GetAccessControl();
-					MutexAccessRule localSystemMutexAccessRule = new MutexAccessRule(currentUser, MutexRights.FullControl, AccessControlType.Allow);
+					MutexAccessRule mutexAccessRule = new MutexAccessRule(currentUser, MutexRights.FullControl, AccessControlType.Allow);
 					try
 					{
-						mutexSecurity.AddAccessRule(localSystemMutexAccessRule);
+						mutexSecurity.AddAccessRule(mutexAccessRule);
 					}
 					catch (IdentityNotMappedException)
 					{
