@@ -39,7 +39,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage
             if (mFileVersion < newFileVersion && mFileVersion == FileVersion.Version_0_0)
             {
                 // Upgrade from Version_0_0 to Version_1_0  a new permissions identity is created for the new version.
-                using (FileStream fileStream = ClientServer.Helper.Utils.SharedUtils.openFileWithRetry(mIdentificationFilePath, false))
+                using (FileStream fileStream = SharedUtils.openFileWithRetry(mIdentificationFilePath, false))
                 {
                     XmlDocument xmlDoc = new XmlDocument();
                     XmlElement rootElement = createRootElement(xmlDoc, FileVersion.Version_1_0);
@@ -59,7 +59,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage
             if (mFileVersion < newFileVersion && mFileVersion == FileVersion.Version_1_0)
             {
                 // Upgrade from Version_1_0 to Version_2_0  need to load the old permissions identity, and transfer it to the new version.
-                using (FileStream fileStream = ClientServer.Helper.Utils.SharedUtils.openFileWithRetry(mIdentificationFilePath, false))
+                using (FileStream fileStream = SharedUtils.openFileWithRetry(mIdentificationFilePath, false))
                 {
                     XmlDocument xmlDoc = getXmlDocument(fileStream);
                     XmlElement xmlRoot = getRootElement(xmlDoc);
@@ -108,7 +108,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage
                 return DataFormatVersion.DataFormatVersionFor2011;
             }
 
-            using (FileStream fileStream = ClientServer.Helper.Utils.SharedUtils.openFileWithRetry(mIdentificationFilePath, true))
+            using (FileStream fileStream = SharedUtils.openFileWithRetry(mIdentificationFilePath, true))
             {
                 XmlDocument xmlDoc = getXmlDocument(fileStream);
 
@@ -134,7 +134,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage
                 return PermissionsFormatVersion.PermissionsFormatVersionFor2011;
             }
 
-            using (FileStream fileStream = ClientServer.Helper.Utils.SharedUtils.openFileWithRetry(mIdentificationFilePath, true))
+            using (FileStream fileStream = SharedUtils.openFileWithRetry(mIdentificationFilePath, true))
             {
                 XmlDocument xmlDoc = getXmlDocument(fileStream);
 
@@ -195,7 +195,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage
                 return ModelIdentity.IdentityForModelsPre2013;
             }
 
-            using (FileStream fileStream = ClientServer.Helper.Utils.SharedUtils.openFileWithRetry(mIdentificationFilePath, true))
+            using (FileStream fileStream = SharedUtils.openFileWithRetry(mIdentificationFilePath, true))
             {
                 XmlDocument xmlDoc = getXmlDocument(fileStream);
 
@@ -434,7 +434,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.ModelStorage
                 return FileVersion.Version_0_0;
             }
 
-            using (FileStream fileStream = ClientServer.Helper.Utils.SharedUtils.openFileWithRetry(identificationFilePath, true))
+            using (FileStream fileStream = SharedUtils.openFileWithRetry(identificationFilePath, true))
             {
                 XmlDocument xmlDoc = getXmlDocument(fileStream);
 

@@ -48,7 +48,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.SQLite
 
       public static SQLiteDataReader ExecuteReaderWithRetry(this SQLiteCommand command)
       {
-         SQLiteExtensions.delSQLiteDataReader deleg = new SQLiteExtensions.delSQLiteDataReader(command.ExecuteReader);
+         delSQLiteDataReader deleg = new delSQLiteDataReader(command.ExecuteReader);
          return (SQLiteDataReader)ExecuteRetry(deleg);
       }
 

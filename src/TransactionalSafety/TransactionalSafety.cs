@@ -48,7 +48,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
         public static string UserFolderStoragePath(string strModelPath, string strUserName)
         {
             // Gets the full path to the user folder. Not garranteed to exist, as some users might not have any contents under their foldrs yet.
-            string strModelRootPathForUserData = Autodesk.Revit.RS.Common.ClientServer.Helper.Utils.ModelPathUtils.GetModelStoragePathUsingModelPath(strModelPath);
+            string strModelRootPathForUserData = ModelPathUtils.GetModelStoragePathUsingModelPath(strModelPath);
             string strUsersRoot = Path.Combine(strModelRootPathForUserData, @"Users_Temp");
             string strUserFolder = Path.Combine(strUsersRoot, strUserName);
             // Rejects user names such as ".." or names with separators that would resolve outside
@@ -97,7 +97,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
         /// <returns>full path to the user storage folder</returns>
         public static string UserPermissionsFolderStoragePath(string strModelPath, UserName strUserName)
         {
-            return Path.Combine(TransactionalSafety.UserFolderStoragePath(strModelPath, strUserName), ClientServer.Helper.Utils.SharedUtils.ModelPermissionsFolderName());
+            return Path.Combine(TransactionalSafety.UserFolderStoragePath(strModelPath, strUserName), SharedUtils.ModelPermissionsFolderName());
         }
 
         /// <summary>
@@ -120,7 +120,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
 
             // If we are doing transactional validations we don't want to write all transactions into the data folder.
             // Each user get's their own area on the server for uploading transactions.
-            if (ClientServer.Helper.ServerDebugMode.IsTransactionalSafetyEnabled())
+            if (ServerDebugMode.IsTransactionalSafetyEnabled())
             {
                 if (!string.IsNullOrEmpty(strSessionTokenString))
                 {
@@ -152,7 +152,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
                 }
             }
 
-            string strModelDataPath = Autodesk.Revit.RS.Common.ClientServer.Helper.Utils.ModelPathUtils.GetModelDataPathUsingModelPath(strModelPath);
+            string strModelDataPath = ModelPathUtils.GetModelDataPathUsingModelPath(strModelPath);
             // Built by string concatenation, so a rooted strFileName is not discarded as
             // Path.Combine would; the containment check below still rejects names that climb out
             // with "..".
@@ -171,12 +171,12 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
         /// <param name="strModelPath">model path for the save</param>
         public static void CreateDataFolder(SaveRequestMessage message, string strModelPath)
         {
-            if (!ClientServer.Helper.ServerDebugMode.IsTransactionalSafetyEnabled())
+            if (!ServerDebugMode.IsTransactionalSafetyEnabled())
             {
                 return;
             }
 
-            UserName userName = new UserName(((ServiceSessionToken)((ModelSessionTokenRequestMessage)message).SessionToken).UserName);
+            UserName userName = new UserName(message.SessionToken.UserName);
             string strUserModelDataPath = TransactionalSafety.UserDataFolderStoragePath(strModelPath, userName);
 
             // Second pass of a create-new-central save: the staging folder already holds the first
@@ -192,7 +192,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
             if (Directory.Exists(strUserModelDataPath))
             {
                 // always clear this directory to ensure that the directory is empty
-                ClientServer.Helper.Utils.SharedUtils.dumpFolder(strUserModelDataPath, bRecreate: true);
+                SharedUtils.dumpFolder(strUserModelDataPath, bRecreate: true);
             }
             else
             {
@@ -242,7 +242,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
         public static void CommitData(string strModelPath, UserName userName, VersionNumber version, bool firstPassForCreateNewCentral, string comment, out string[] listOfFiles)
         {
             listOfFiles = null;
-            if (!ClientServer.Helper.ServerDebugMode.IsTransactionalSafetyEnabled())
+            if (!ServerDebugMode.IsTransactionalSafetyEnabled())
             {
                 return;
             }
@@ -254,10 +254,10 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
                 return;
             }
 
-            string strModelDataPath = Autodesk.Revit.RS.Common.ClientServer.Helper.Utils.ModelPathUtils.GetModelDataPathUsingModelPath(strModelPath);
+            string strModelDataPath = ModelPathUtils.GetModelDataPathUsingModelPath(strModelPath);
             string strUserModelDataPath = TransactionalSafety.UserDataFolderStoragePath(strModelPath, userName);
 
-            ClientServer.Helper.Utils.LogUtils.LogMessage(@"Beginning to CommitData to location:" + strModelDataPath);
+            LogUtils.LogMessage(@"Beginning to CommitData to location:" + strModelDataPath);
             // Snapshot taken before the moves so the caller learns which files were committed;
             // this throws if the staging folder does not exist, so the Exists check below never
             // sees a missing folder.
@@ -284,7 +284,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
                 }
             }
 
-            ClientServer.Helper.Utils.LogUtils.LogMessage(@"Ending CommitData for location:" + strModelDataPath);
+            LogUtils.LogMessage(@"Ending CommitData for location:" + strModelDataPath);
         }
 
         /// <summary>
@@ -294,7 +294,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
         /// <param name="userName">username of person commiting</param>
         public static void CleanupDataFolder(string strModelPath, UserName userName)
         {
-            if (!ClientServer.Helper.ServerDebugMode.IsTransactionalSafetyEnabled())
+            if (!ServerDebugMode.IsTransactionalSafetyEnabled())
             {
                 return;
             }
@@ -304,7 +304,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
             if (Directory.Exists(strUserModelDataPath))
             {
                 // always clear this directory after each operation to ensure that the directory is empty
-                ClientServer.Helper.Utils.SharedUtils.dumpFolder(strUserModelDataPath, bRecreate: false);
+                SharedUtils.dumpFolder(strUserModelDataPath, bRecreate: false);
             }
         }
 
@@ -314,7 +314,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
         /// </summary>
         public static void AbortDataSave(string strModelPath, UserName userName, UserName userWhoseSaveToBeAborted)
         {
-            if (!ClientServer.Helper.ServerDebugMode.IsTransactionalSafetyEnabled() || !ClientServer.Helper.ServerDebugMode.IsHighCompatibilityModelLockEnabled())
+            if (!ServerDebugMode.IsTransactionalSafetyEnabled() || !ServerDebugMode.IsHighCompatibilityModelLockEnabled())
             {
                 return;
             }
@@ -340,7 +340,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
         {
             userWhoAbortedMySave = null;
 
-            if (!ClientServer.Helper.ServerDebugMode.IsTransactionalSafetyEnabled() || !ClientServer.Helper.ServerDebugMode.IsHighCompatibilityModelLockEnabled())
+            if (!ServerDebugMode.IsTransactionalSafetyEnabled() || !ServerDebugMode.IsHighCompatibilityModelLockEnabled())
             {
                 return false;
             }
@@ -383,7 +383,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
             }
             catch (Exception)
             {
-                ClientServer.Helper.Utils.LogUtils.logComment("System error: aborting data/permissions save fails.");
+                LogUtils.logComment("System error: aborting data/permissions save fails.");
             }
         }
 
@@ -415,13 +415,12 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.TransactionalSafety
                     // logged.
                     if (!string.IsNullOrEmpty(strUserName))
                     {
-                        ClientServer.Helper.Utils.LogUtils.logComment("Logic error: how could it happen that multiple users aborted the same data/permissions save?");
+                        LogUtils.logComment("Logic error: how could it happen that multiple users aborted the same data/permissions save?");
                     }
                     else
                     {
-                        // Strips prefix and extension: "abortedBy_jdoe.saf" yields "jdoe" (21
-                        // chars minus 10 minus 4 = 7 is wrong; 18 minus 10 minus 4 = 4
-                        // characters).
+                        // Strips prefix and extension: "abortedBy_jdoe.saf" yields "jdoe" (18
+                        // characters minus 10 minus 4 = 4 characters).
                         strUserName = fileInfo.Name.Substring(
                                             TransactionalSafety.sSaveAbortedFlagFilePrefix.Length,
                                             fileInfo.Name.Length - TransactionalSafety.sSaveAbortedFlagFilePrefix.Length - TransactionalSafety.sSaveAbortedFlagFileExt.Length);

@@ -20,7 +20,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
       /// <returns>Default data storage path.</returns>
       public static String GetDefaultStoragePath()
       {
-         Helper.Settings.DataStorageServiceSettings dsServiceSettings = new Settings.DataStorageServiceSettings();
+         DataStorageServiceSettings dsServiceSettings = new DataStorageServiceSettings();
          return dsServiceSettings.DefaultStoragePath;
       }
 
@@ -196,7 +196,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
       public static String GetModelStoragePathUsingModelPath(String strModelPath)
       {
          String strModelStoragePath = String.Empty;
-         DataStorageServiceSettings dsServiceSettings = new Settings.DataStorageServiceSettings();
+         DataStorageServiceSettings dsServiceSettings = new DataStorageServiceSettings();
          String strModelPathAdjusted = strModelPath.Replace('/', '\\');
          // set strModelStoragePath as default model storage path
          strModelStoragePath = Path.Combine(dsServiceSettings.DefaultStoragePath, strModelPathAdjusted);
@@ -232,7 +232,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
       {
          if (!String.IsNullOrEmpty(strStorageName))
          {
-            DataStorageServiceSettings dsServiceSettings = new Settings.DataStorageServiceSettings();
+            DataStorageServiceSettings dsServiceSettings = new DataStorageServiceSettings();
             foreach (DiskStorageElement diskStorage in dsServiceSettings.DiskStorages)
             {
                // Storage names are compared case-insensitively, and the first match wins.
@@ -385,7 +385,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
 
       public static string GetModelStoragePathUsingModelIdentity(ModelIdentity modelIdentity)
       {
-         DataStorageServiceSettings dsServiceSettings = new Settings.DataStorageServiceSettings();
+         DataStorageServiceSettings dsServiceSettings = new DataStorageServiceSettings();
          return Path.Combine(dsServiceSettings.DefaultStoragePath, modelIdentity.IdentityGUID.GUID.ToString());
       }
 

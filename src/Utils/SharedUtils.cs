@@ -669,9 +669,6 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
 
          string strModelDataPath = ModelPathUtils.GetModelDataPathUsingModelStoragePath(modelStoragePath);
 
-         // The identification file path is not used further in this method.
-         String modelIdentifierPath = ModelPathUtils.GetModelIdentificationFilePathUsingModelStoragePath(modelStoragePath);
-
          // A null identity skips the BasicFileInfo update, so centralModelFullPath is not written
          // here.
          return GenerateRvtFileFromModelDataFolder(strModelDataPath, dataFormatVersion, strRvtFilePath, true, null, strModelPath);

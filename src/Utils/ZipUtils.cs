@@ -28,7 +28,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
                   // copy the data
                   ms = new MemoryStream();
                   int len;
-                  while ((len = s.Read(data, 0, 4096)) > 0)
+                  while ((len = s.Read(data, 0, data.Length)) > 0)
                   {
                      ms.Write(data, 0, len);
                   }
